@@ -1,0 +1,11 @@
+// Stand-in: Service API client library (see README).
+
+namespace HP.HPTRIM.ServiceModel
+{
+    public enum RecordRelationshipType
+    {
+        Related,
+        Alternative,
+        Redaction
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in: Service API client library (see README).
+
+namespace HP.HPTRIM.ServiceModel
+{
+    public class RecordTypesResponse : SearchResponse<RecordType>
+    {
+    }
+}
