@@ -44,6 +44,11 @@ namespace WelvaVan
             }
             var field = record.Fields[fieldSearchClauseName];
             var tp    = field as TrimProperty<int>;
+            if (tp == null)
+            {
+                var tpLong = field as TrimProperty<long>;
+                return tpLong == null ? (Int64?)null : tpLong.Value;
+            }
             int? i    = tp.Value;
             if (i == null)
             {

@@ -52,9 +52,10 @@ namespace WelvaVan
 
                 foreach (var name in names)
                 {
+                    TrimClient trimClient = null;
                     try
                     {
-                        var trimClient = new TrimClient(string.Format("http://{0}/{1}", connectParams.WorkgroupServer, name));
+                        trimClient = new TrimClient(string.Format("http://{0}/{1}", connectParams.WorkgroupServer, name));
 
                         // Connect using current user credentials
                         if (string.IsNullOrEmpty(connectParams.UserName) || string.IsNullOrEmpty(connectParams.Password))
@@ -80,6 +81,10 @@ namespace WelvaVan
                     }
                     catch (Exception e)
                     {
+                        if (trimClient != null)
+                        {
+                            trimClient.Dispose();
+                        }
                         if (e.Message != "Not Found")
                         {
                             return new ConnectResponse(false, e.Message, e);
@@ -118,7 +123,7 @@ namespace WelvaVan
         public CmRecordType GetRecordType(Int64 recordTypeUri, List<string> properties = null)
         {
             var queryString = string.Format("uri:{0}", recordTypeUri);
-            var recordTypes = GetRecordTypes(queryString);
+            var recordTypes = GetRecordTypes(queryString, properties);
 
             if (!recordTypes.Any())
             {
@@ -137,7 +142,7 @@ namespace WelvaVan
         {
             using (new LogTimer("ContentManagerServiceApi-GetRecords"))
             {
-                var propertyList = _properties;
+                var propertyList = new List<string>(_properties);
 
                 if (properties != null)
                 {
@@ -491,9 +496,17 @@ namespace WelvaVan
                 pageSize = 100
             };
             FieldDefinitionsResponse response = _trimClient.Get<FieldDefinitionsResponse>(searchFilter);
+            var results = response.Results.ToList();
+
+            while (response.HasMoreItems)
+            {
+                searchFilter.start = results.Count + 1;
+                response = _trimClient.Get<FieldDefinitionsResponse>(searchFilter);
+                results.AddRange(response.Results);
+            }
 
             var fieldDefs = new List<CmFieldDef>();
-            foreach (var result in response.Results)
+            foreach (var result in results)
             {
                 if (result.GetPropertyOrFieldValue("FieldDefinitionIsUsedByRecordTypes").ToString().Length > 0)
                 {

@@ -88,6 +88,10 @@ namespace WelvaVan.Tests
             Assert.Equal(new[] { "ReferenceNumber", "ReviewDate" }, types[0].AdditionalFields.Select(f => f.SearchClauseName));
             Assert.Equal(new[] { "ReviewDate" }, types[1].AdditionalFields.Select(f => f.SearchClauseName));
             Assert.Equal("Folder", _api.GetRecordType(types[1].Uri).Name);
+
+            var server = _started.OfType<Server>().Single();
+            Enumerable.Range(0, 100).ToList().ForEach(i => server.AddField("Field " + i, "Field" + i, typeof(int), "Folder"));
+            Assert.Equal(101, _api.GetRecordTypes()[1].AdditionalFields.Count);
         }
 
         [Fact]
@@ -140,12 +144,15 @@ namespace WelvaVan.Tests
         [Fact]
         public void GetFieldValueLong_FetchesFieldTheRecordWasReadWithout()
         {
-            var uri   = Upload(TypeUri("Document"));
-            var other = Upload(TypeUri("Document"));
-            _api.UpdateCustomField(_api.GetRecord(uri), "ReferenceNumber", 7);
+            var uri    = Upload(TypeUri("Document"));
+            var other  = Upload(TypeUri("Document"));
+            var record = _api.GetRecord(uri);
+            _api.UpdateCustomField(record, "ReferenceNumber", 7);
+            _api.UpdateCustomField(record, "ReviewDate", DateTime.Today);
 
             Assert.Equal(7, _api.GetRecord(uri).GetFieldValueLong("ReferenceNumber"));
             Assert.Null(_api.GetRecord(other).GetFieldValueLong("ReferenceNumber"));
+            Assert.Equal(new long?[] { 7, null }, new[] { record.GetFieldValueLong("ReferenceNumber"), record.GetFieldValueLong("ReviewDate") });
         }
 
         [Fact]

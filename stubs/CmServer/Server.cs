@@ -46,7 +46,7 @@ namespace CmServer
             _listener.Close();
         }
 
-        private void AddField(string name, string searchClauseName, Type type, string usedBy)
+        public void AddField(string name, string searchClauseName, Type type, string usedBy)
         {
             _fields.Add(new FieldDefinition { Uri = _fields.Count + 1, Name = name, SearchClauseName = searchClauseName, FieldDefinitionIsUsedByRecordTypes = usedBy });
             _fieldTypes[searchClauseName] = type;
