@@ -47,7 +47,7 @@ namespace WelvaVan
             if (tp == null)
             {
                 var tpLong = field as TrimProperty<long>;
-                return tpLong == null ? (Int64?)null : tpLong.Value;
+                return tpLong == null ? null : tpLong.Value;
             }
             int? i    = tp.Value;
             if (i == null)
@@ -55,7 +55,7 @@ namespace WelvaVan
                 return null;
             }
 
-            return (Int64)tp.Value;
+            return tp.Value;
         }
 
         private Record GetRecord(string fieldSearchClauseName)

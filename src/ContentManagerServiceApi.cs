@@ -433,12 +433,12 @@ namespace WelvaVan
                 var cmRecord = new CmServiceApiRecord(_trimClient, record)
                 {
                     Uri            = record.Uri,
-                    Title          = (string)record.Title,
-                    Number         = (string)record.Number,
-                    Extension      = (string)record.Extension,
-                    IsContainer    = (bool)record.IsContainer,
-                    IsElectronic   = (bool)record.IsElectronic,
-                    RevisionNumber = (int)record.RevisionNumber,
+                    Title          = record.Title,
+                    Number         = record.Number,
+                    Extension      = record.Extension,
+                    IsContainer    = record.IsContainer,
+                    IsElectronic   = record.IsElectronic,
+                    RevisionNumber = record.RevisionNumber,
                 };
 
                 CmRecordType recordType = GetRecordType(record.RecordType.Uri);
@@ -475,10 +475,10 @@ namespace WelvaVan
             var cmRecordType = new CmRecordType
                                    {
                                        Uri  = recordType.Uri,
-                                       Name = (string)recordType.Name
+                                       Name = recordType.Name
                                    };
 
-            foreach (var fieldDef in GetFieldsByRecordType((string)recordType.Name))
+            foreach (var fieldDef in GetFieldsByRecordType(recordType.Name))
             {
                 cmRecordType.AdditionalFields.Add(fieldDef);
             }
