@@ -49,12 +49,6 @@ namespace WelvaVan
                 var tpLong = field as TrimProperty<long>;
                 return tpLong == null ? null : tpLong.Value;
             }
-            int? i    = tp.Value;
-            if (i == null)
-            {
-                return null;
-            }
-
             return tp.Value;
         }
 
@@ -67,10 +61,9 @@ namespace WelvaVan
                 pageSize   = 1
             };
 
-            RecordsResponse response       = _trimClient.Get<RecordsResponse>(search);
-            Record          serviceRecord  = response.Results.First();
+            RecordsResponse response = _trimClient.Get<RecordsResponse>(search);
 
-            return serviceRecord;
+            return response.Results.First();
         }
     }
 }

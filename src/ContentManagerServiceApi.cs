@@ -272,7 +272,7 @@ namespace WelvaVan
                         TrimType     = BaseObjectTypes.Record
                     };
 
-                return @_trimClient.GetDocument(record, destDir);
+                return _trimClient.GetDocument(record, destDir);
             }
         }
 
@@ -295,7 +295,7 @@ namespace WelvaVan
                         {
                             Uri = relationship.Key
                         };
-                        var recordRelType = new RecordRelationshipType();
+                        RecordRelationshipType recordRelType;
                         if (!Enum.TryParse(relationship.Value, out recordRelType))
                         {
                             Log.Error(string.Format("Failed to convert '{0}' to RecordRelationshipType enum value", relationship.Value));
