@@ -517,13 +517,13 @@ namespace WelvaVan
                     {
                         if (usedByRecordTypeSplit[i].Trim() == recordType)
                         {
-                            var cmRecordTypeParam = new CmFieldDef
+                            var cmFieldDef = new CmFieldDef
                                 {
                                     Uri               = result.Uri,
                                     Name              = result.Name.ToString(),
                                     SearchClauseName  = result.SearchClauseName.ToString(),
                                 };
-                            fieldDefs.Add(cmRecordTypeParam);
+                            fieldDefs.Add(cmFieldDef);
                         }
                     }
                 }
